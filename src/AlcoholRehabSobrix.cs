@@ -27,7 +27,7 @@ namespace AlcoholRehabSobrix
             var settings = LoadedModManager.GetMod<AlcoholRehabSobrix>().GetSettings<AlcoholRehabSobrixSettings>();
             // The setting is rounded to a whole percent and spread over one hour's ticks, so 0.04
             // gives 0.04 / 2500 = 0.000016 per tick, or 0.04 severity per in-game hour.
-            float reductionPerHour = Mathf.Round(settings.sobrixEffectiveness * 100f) / 100f / TicksPerHour;
+            float reductionPerTick = Mathf.Round(settings.sobrixEffectiveness * 100f) / 100f / TicksPerHour;
             // This is the per-tick share of 0.0333 per day, about 0.00000056.
             float naturalLossPerTick = NaturalLossPerDay / TicksPerDay;
             // The addiction is looked up every tick, and a pawn without the addiction, or whose
@@ -37,7 +37,7 @@ namespace AlcoholRehabSobrix
             {
                 // The net removal is the setting share minus the natural share, so at the default
                 // it is about 0.04 - 0.0014 = 0.0386 severity per hour.
-                alcoholAddiction.Severity -= reductionPerHour - naturalLossPerTick;
+                alcoholAddiction.Severity -= reductionPerTick - naturalLossPerTick;
                 // Clamping stops severity going negative when the per-tick removal is larger than
                 // what is left.
                 alcoholAddiction.Severity = Mathf.Clamp(alcoholAddiction.Severity, 0f, 1f);

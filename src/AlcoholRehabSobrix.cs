@@ -251,11 +251,11 @@ namespace AlcoholRehabSobrix
         public static void UpdateAlcoholRehabSobrixRecipeCost()
         {
             var settings = LoadedModManager.GetMod<AlcoholRehabSobrix>().GetSettings<AlcoholRehabSobrixSettings>();
-            var SobrixDef = DefDatabase<ThingDef>.GetNamed("Sobrix");
+            var sobrixDef = DefDatabase<ThingDef>.GetNamed("Sobrix");
 
             // Every recipe with any Sobrix product is adjusted, not only the first.
             var sobrixRecipes = DefDatabase<RecipeDef>.AllDefs
-                .Where(r => r.products.Any(p => p.thingDef == SobrixDef))
+                .Where(r => r.products.Any(p => p.thingDef == sobrixDef))
                 .ToList();
 
             foreach (var recipe in sobrixRecipes)

@@ -212,7 +212,6 @@ namespace AlcoholRehabSobrix
         public static void UpdateAlcoholRehabSobrixEffectiveness()
         {
             var settings = LoadedModManager.GetMod<AlcoholRehabSobrix>().GetSettings<AlcoholRehabSobrixSettings>();
-            var sobrixToleranceLoss = settings.sobrixEffectiveness;
         }
     }
 

@@ -267,7 +267,7 @@ namespace AlcoholRehabSobrix
 
                 if (neutroamineIngredient != null)
                 {
-                    // Multiply the cost1.0 by the base count of neutroamineif the recipe creates 4 Sobrix
+                    // Multiply the cost by 4 if the recipe creates 4 Sobrix
                     if (recipe.products.Any(p => p.count == 4))
                     {
                         // The default 0.04 gives 4 * 4 = 16, and the count check looks at any

@@ -11,6 +11,8 @@ public class SobrixTests : IDisposable
     static readonly string config = Path.Combine(Path.GetTempPath(), "sobrix-tests-" + Guid.NewGuid());
     static readonly AlcoholRehabSobrix.AlcoholRehabSobrix mod;
     static readonly AlcoholRehabSobrixSettings settings;
+    static readonly float startDecay;
+    static readonly float[] startCounts;
 
     static SobrixTests()
     {
@@ -19,6 +21,7 @@ public class SobrixTests : IDisposable
         File.WriteAllText(Path.Combine(config, $"Mod_{Path.GetFileName(root)}_AlcoholRehabSobrixSettings.xml"),
             "<SettingsBlock><duration>0.12</duration><recipeNeutroamineCost>0.05</recipeNeutroamineCost></SettingsBlock>");
         Host.Start(root, config, typeof(Hediff_SobrixActive).Assembly);
+        (startDecay, startCounts) = (Decay, Counts);
         mod = LoadedModManager.GetMod<AlcoholRehabSobrix.AlcoholRehabSobrix>();
         settings = mod.GetSettings<AlcoholRehabSobrixSettings>();
     }
@@ -127,8 +130,8 @@ public class SobrixTests : IDisposable
     [Fact]
     public void StartupAppliesLoadedSettingsToDefs()
     {
-        Assert.Equal(-2f, Decay);
-        Assert.Equal(new[] { 5f, 20f }, Counts);
+        Assert.Equal(-2f, startDecay);
+        Assert.Equal(new[] { 5f, 20f }, startCounts);
     }
 
     [Fact]
